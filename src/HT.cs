@@ -48,8 +48,17 @@ namespace PsmDeviceExe
 
             // リスナーで接続待機
             int work_id = 0;
-            // Blocks until a single debugger connects. Only one client is ever accepted.
-            TcpClient tcp = listener.AcceptTcpClient();
+            // Blocks until a single debugger connects. Only one client is ever accepted. Terminate
+            // stops the listener while it waits when a later -debug_fwd replaces this one.
+            TcpClient tcp;
+            try
+            {
+                tcp = listener.AcceptTcpClient();
+            }
+            catch (SocketException)
+            {
+                return;
+            }
 
             ns = tcp.GetStream();
             Console.WriteLine(string.Format("Debugger Session が接続しました。", work_id));

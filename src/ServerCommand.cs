@@ -5,8 +5,7 @@ using System.Threading;
 using System.Runtime.InteropServices;
 
 using PsmDeviceDll;
-using SocketStream;
-using PsmDeviceUtility;
+using static PsmDeviceExe.SocketStream;
 
 namespace PsmDeviceExe {
     class ServerCommand {
