@@ -111,6 +111,13 @@ static void device_path(char *out, const Device *d, const char *name)
 	snprintf(out, 1024, "%s/%s/%s", getenv("PSMDEV_STUB_DIR"), d->deviceID, name);
 }
 
+static void app_path(char *out, const Device *d, const char *appId)
+{
+	char name[1024];
+	snprintf(name, sizeof name, "apps/%s", appId);
+	device_path(out, d, name);
+}
+
 static void append(const Device *d, const char *name, const char *fmt, ...)
 {
 	char path[1024];
@@ -228,8 +235,7 @@ int belravelPsmDevInstall(const Guid *g, const char *package, const char *appId)
 	fclose(f);
 	if (!valid)
 		return fail(&d, E_INVALID_PACKAGE, "not a package", package);
-	device_path(path, &d, "apps/");
-	strncat(path, appId, sizeof path - strlen(path) - 1);
+	app_path(path, &d, appId);
 	if (copy_file(package, path) != 0)
 		return fail(&d, E_ERROR, "cannot install", appId);
 	append(&d, "console.log", "%s installed", appId);
@@ -242,8 +248,7 @@ int belravelPsmDevUninstall(const Guid *g, const char *appId)
 	char path[1024];
 	if (!ready(g, &d))
 		return E_NO_CONNECTION;
-	device_path(path, &d, "apps/");
-	strncat(path, appId, sizeof path - strlen(path) - 1);
+	app_path(path, &d, appId);
 	if (unlink(path) != 0)
 		return fail(&d, E_NOT_FOUND, "not installed", appId);
 	append(&d, "console.log", "%s uninstalled", appId);
@@ -256,8 +261,7 @@ int belravelPsmDevLaunch(const Guid *g, const char *appId, int debug, int profil
 	char path[1024];
 	if (!ready(g, &d))
 		return E_NO_CONNECTION;
-	device_path(path, &d, "apps/");
-	strncat(path, appId, sizeof path - strlen(path) - 1);
+	app_path(path, &d, appId);
 	if (access(path, F_OK) != 0)
 		return fail(&d, E_NO_TARGET, "not installed", appId);
 	device_path(path, &d, "running");
