@@ -47,7 +47,6 @@ typedef struct { Guid guid; int used; volatile int stop; ConsoleProc proc; char 
 static pthread_mutex_t mutex = PTHREAD_MUTEX_INITIALIZER;
 static Guid connected[MAXDEV];
 static Console consoles[MAXDEV];
-static char adbPath[1024];
 
 static int read_devices(Device *out)
 {
@@ -460,10 +459,8 @@ int belravelPsmDevGetErrStr(const Guid *g, char *errstr)
 
 int belravelPsmDevSetAdbExePath(const char *path)
 {
-	if (access(path, F_OK) != 0)
-		return E_INVALID_PATH;
-	strncpy(adbPath, path, sizeof adbPath - 1);
-	return OK;
+	/* No device here is reached through adb, so the path is only checked. */
+	return access(path, F_OK) == 0 ? OK : E_INVALID_PATH;
 }
 
 int belravelPsmDevVersion(const Guid *g)
