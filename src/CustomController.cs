@@ -65,11 +65,13 @@ namespace PsmDeviceExe
 
 	/// <summary>
 	/// Writes and reads length-prefixed values on a NetworkStream; every call does nothing while no
-	/// stream is attached.
+	/// stream is attached. The stream is attached per thread, so server workers that share one
+	/// SocketStream each write to their own client.
 	/// </summary>
 	public class SocketStream
 	{
-		private volatile NetworkStream		stream = null;
+		[ThreadStatic]
+		private static NetworkStream		stream;
 
 		//########################################################################
 
@@ -88,7 +90,7 @@ namespace PsmDeviceExe
 
 		public void Begin(NetworkStream stream)
 		{
-			this.stream = stream;
+			SocketStream.stream = stream;
 		}
 
 		//########################################################################
@@ -225,8 +227,9 @@ namespace PsmDeviceExe
 				if(stream != null)
 				{
 					byte[] bytes = new byte[16];
-					// Read may return fewer than 16 bytes; the unfilled bytes then stay zero.
-					stream.Read(bytes, 0, 16);
+					// ReadBytes waits for all 16 bytes, which may come in more than one segment; if
+					// the stream closes first, the unfilled bytes stay zero.
+					ReadBytes(16).CopyTo(bytes, 0);
 					Guid guid = new Guid(bytes);
 					return guid;
 				}
@@ -249,9 +252,9 @@ namespace PsmDeviceExe
 				if(stream != null)
 				{
 					byte[] bytes = new byte[10];
-					stream.Read(bytes, 0, 4);
-					// Only the first 4 bytes are filled and decoded; a return of 0 is also what is
-					// returned on failure.
+					ReadBytes(4).CopyTo(bytes, 0);
+					// Only the first 4 bytes are filled and decoded, even when they come in more than
+					// one segment; a return of 0 is also what is returned on failure.
 					return BitConverter.ToInt32(bytes, 0);
 				}
 			}

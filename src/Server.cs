@@ -109,8 +109,12 @@ namespace PsmDeviceExe
             {
 
                 // The first 4 bytes hold the command number, read in machine byte order by
-                // BitConverter.
+                // BitConverter; they may come in more than one segment.
                 int n = ns.Read(recvBytes, 0, 4);
+                for (int r = n; 0 < r && n < 4; n += r)
+                {
+                    r = ns.Read(recvBytes, n, 4 - n);
+                }
 
                 if (n != 0)
                 {

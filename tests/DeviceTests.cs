@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PsmDevice.Tests
@@ -36,6 +40,25 @@ namespace PsmDevice.Tests
 
             server.StartService();
             Assert.Equal(4, Server.Run("-list_devices").Code);
+        }
+
+        /// <summary>
+        /// Uninstalls an app that the Vita never had, with the GUID and the name's length each
+        /// sent in two segments.
+        /// </summary>
+        private static int UninstallInSegments()
+        {
+            byte[] guid = new Guid(Server.Vita).ToByteArray();
+            byte[] name = Encoding.Unicode.GetBytes("never_installed");
+            byte[] size = BitConverter.GetBytes(name.Length);
+            return Server.Request(BitConverter.GetBytes(6), guid.Take(8).ToArray(), guid.Skip(8).ToArray(),
+                size.Take(2).ToArray(), size.Skip(2).ToArray(), name);
+        }
+
+        [Fact]
+        public void FieldsThatArriveInSeveralSegmentsAreReadWhole()
+        {
+            Assert.Equal(-2147418093, UninstallInSegments());
         }
 
         [Fact]
@@ -172,6 +195,32 @@ namespace PsmDevice.Tests
             Assert.True(log.Exited(10));
             Assert.Contains("result = 0,", Server.Run("-clear_log", Server.Android).Output);
             Assert.Equal("", server.Log("ANDR01"));
+        }
+
+        [Fact]
+        public void GetLogWritesOnlyToItsOwnClientWhileAnotherRequestIsRead()
+        {
+            Server.Run("-clear_log", Server.Android);
+            Client log = new Client("-get_log", Server.Android);
+            bool streaming = true;
+            Task append = Task.Run(() =>
+            {
+                for (int i = 1; streaming; i++)
+                {
+                    server.AppendLog("ANDR01", "log line " + i);
+                    Thread.Sleep(1);
+                }
+            });
+            Assert.True(log.WaitFor("log line 1\n"), log.Output);
+
+            Assert.Equal(-2147418093, UninstallInSegments());
+            streaming = false;
+            append.Wait();
+            log.Send("get_log_end");
+            Assert.True(log.Exited(10));
+            string[] lines = log.Output.Split('\n').Where(l => l.Length > 0).ToArray();
+            Assert.Equal(Enumerable.Range(1, lines.Length).Select(i => "log line " + i), lines);
+            Server.Run("-clear_log", Server.Android);
         }
     }
 }

@@ -109,6 +109,30 @@ namespace PsmDevice.Tests
             }
         }
 
+        /// <summary>
+        /// Sends a request's bytes as a client does, each part written on its own after a pause so
+        /// that the server receives it in several segments; returns the first int of the answer.
+        /// </summary>
+        public static int Request(params byte[][] parts)
+        {
+            using (TcpClient tcp = new TcpClient("localhost", 8823) { NoDelay = true })
+            {
+                NetworkStream ns = tcp.GetStream();
+                ns.ReadTimeout = 10000;
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    Thread.Sleep(i == 0 ? 0 : 200);
+                    ns.Write(parts[i], 0, parts[i].Length);
+                }
+                byte[] answer = new byte[4];
+                for (int n = 0, r = 1; n < 4 && r > 0; n += r)
+                {
+                    r = ns.Read(answer, n, 4 - n);
+                }
+                return BitConverter.ToInt32(answer, 0);
+            }
+        }
+
         public static Result Run(params string[] args)
         {
             Process p = Start(args);
