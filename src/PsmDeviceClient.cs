@@ -160,7 +160,8 @@ namespace PsmDeviceExe
 
 		/// <summary>
 		/// Starts this same module again with -run_as_server, hidden and with no window. The
-		/// working directory is the module's folder. It does not wait for the new process.
+		/// working directory is the module's folder. It waits until the new process listens, or
+		/// has exited because another server already does, so that the caller can connect.
 		/// </summary>
 		private static int SpawnServer()
 		{
@@ -181,7 +182,20 @@ namespace PsmDeviceExe
 		    procExe.WorkingDirectory = filePath;
 	
 		    // 外部アプリケーションを実行する
-		    Process.Start(procExe);
+		    Process spawned = Process.Start(procExe);
+
+		    while (!spawned.HasExited)
+		    {
+		        try
+		        {
+		            new TcpClient("localhost", PsmDeviceServer.ListenPort).Close();
+		            break;
+		        }
+		        catch (SocketException)
+		        {
+		            System.Threading.Thread.Sleep(100);
+		        }
+		    }
 
 		    return 0;
 	    }

@@ -33,11 +33,18 @@ namespace PsmDevice.Tests
         }
 
         [Fact]
-        public void KillServiceStopsTheServerAndStartServiceBringsItBack()
+        public void KillServiceStopsTheServerAndTheNextVerbStartsItAgain()
         {
             Assert.Contains("result = 0,", Server.Run("-kill_service").Output);
             Assert.True(Server.WaitUntil(Server.Stopped, 10));
 
+            // The server that this client spawns keeps the client's output open.
+            Client list = new Client("-list_devices");
+            Assert.True(list.WaitFor(Server.Vita + "\tVita\ton\tVITA01"), list.Output);
+            Assert.DoesNotContain("Connection refused", list.Output);
+
+            Server.Run("-kill_service");
+            Assert.True(Server.WaitUntil(() => !Server.Listening(), 10));
             server.StartService();
             Assert.Equal(4, Server.Run("-list_devices").Code);
         }
