@@ -551,6 +551,7 @@ namespace PsmDeviceExe {
             }
             else {
                 Console.WriteLine("Error. Guid not found '{0}'", guid);
+                rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_DEVICE_NOT_CONNECTED;
             }
             Utility.Socket.Begin(ns);
             Utility.Socket.WriteInt(rc);
@@ -600,12 +601,17 @@ namespace PsmDeviceExe {
                     }
                     catch (Exception e) {
                         Console.WriteLine(e.ToString());
+                        rc = PsmDeviceFuncBinding.BELRAVEL_PSM_ERROR;
                     }
+                }
+                else {
+                    rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_INVALID_ARGUMENT;
                 }
 
             }
             else {
                 Console.WriteLine("Error. Guid not found '{0}'", guid);
+                rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_DEVICE_NOT_CONNECTED;
             }
             Utility.Socket.Begin(ns);
             Utility.Socket.WriteInt(rc);
@@ -738,6 +744,8 @@ namespace PsmDeviceExe {
 
                     log.func = IntPtr.Zero;
                     PsmDeviceFuncBinding.SetConsoleWrite(guid, log.func);
+                    // The native side calls the delegate until here, so it must not be collected before.
+                    GC.KeepAlive(log.callback);
                 }
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_OK;
             }
@@ -765,7 +773,7 @@ namespace PsmDeviceExe {
                 if (GetDeviceType(guid) == PsmDeviceFuncBinding.BELRAVEL_PSM_TARGET_ANDROID) {
                     string device_id = GetDeviceID(guid);
                     System.Diagnostics.Process p = Utility.CmdStart(Utility.CommandType.Adb, String.Format("-s {0} logcat -c", device_id), true, false);
-                    rc = p.ExitCode;
+                    rc = (p != null) ? p.ExitCode : PsmDeviceFuncBinding.BELRAVEL_PSM_ERROR;
                     Utility.CmdEnd(p);
                 }
                 else {

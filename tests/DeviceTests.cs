@@ -202,6 +202,17 @@ namespace PsmDevice.Tests
             Assert.True(log.Exited(10));
             Assert.Contains("result = 0,", Server.Run("-clear_log", Server.Android).Output);
             Assert.Equal("", server.Log("ANDR01"));
+
+            string adb = Path.Combine(Server.Root, "build", "adb", "adb.exe");
+            File.Move(adb, adb + ".off");
+            try
+            {
+                Assert.Contains("result = -2147418096,", Server.Run("-clear_log", Server.Android).Output);
+            }
+            finally
+            {
+                File.Move(adb + ".off", adb);
+            }
         }
 
         [Fact]
