@@ -597,10 +597,11 @@ namespace PsmDeviceExe
                 // Vita or Android; a device that never appears keeps this loop running forever.
                 while (loop)
                 {
+                    Process proc = null;
                     try
                     {
                         // デバイスリストを取得
-                        Process proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                        proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
                         string line = proc.StandardOutput.ReadLine();
                         if (!String.IsNullOrEmpty(line))
                         {
@@ -641,6 +642,7 @@ namespace PsmDeviceExe
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.ToString());
+                        Utility.CmdEnd(proc);
                     }
                     // Delay also applies after a match, before the outer loop condition is
                     // checked.

@@ -25,7 +25,7 @@ namespace PsmDeviceExe
 		private	Process								process = null;
 		private CommandEventArgs					commandArgs;
 		/// <summary>
-		/// Stays -1 until Execute runs a command line.
+		/// Stays -1 until Execute runs a command line, and when its process fails to start.
 		/// </summary>
 		private int									result = -1;
 		private volatile bool						finished = false;
@@ -102,7 +102,11 @@ namespace PsmDeviceExe
 					// ExitCode below can be read.
 					process = Utility.CmdStart(type, exe, waitCommand, another);
 
-					if(waitCommand)
+					if(process == null)
+					{
+						// The process did not start, so Result keeps -1.
+					}
+					else if(waitCommand)
 					{
 						result = process.ExitCode;
 					}

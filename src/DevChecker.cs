@@ -35,10 +35,11 @@ namespace PsmDeviceExe
         {
             while (!devExit)
             {
+                Process proc = null;
                 try
                 {
                     // デバイスリストを取得
-                    Process proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                    proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
                     string line = proc.StandardOutput.ReadLine();
                     if (!String.IsNullOrEmpty(line))
                     {
@@ -81,6 +82,7 @@ namespace PsmDeviceExe
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
+                    Utility.CmdEnd(proc);
                 }
                 System.Threading.Thread.Sleep(500);
             }
