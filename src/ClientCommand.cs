@@ -33,7 +33,7 @@ namespace PsmDeviceExe
                     // code goes first, then its fields in a fixed order the service reads back in
                     // the same order.
                     Utility.Socket.Begin(stream);
-                    Utility.Socket.WriteInt(4);
+                    Utility.Socket.WriteInt((int)Type.ListDevices);
                     Utility.Socket.End();
 
                     // 応答部分
@@ -69,13 +69,13 @@ namespace PsmDeviceExe
         public static int Install(String[] args, TcpClient tcp)
         {
             int res = -2147418095;
-            // Expects verb, device GUID and two strings, which go out in that order after command
-            // code 5.
+            // Expects verb, device GUID and two strings, which go out in that order after the
+            // command code.
             if (args.Length == 4)
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(5);
+                Utility.Socket.WriteInt((int)Type.Install);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.WriteString(args[3]);
@@ -103,7 +103,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(6);
+                Utility.Socket.WriteInt((int)Type.Uninstall);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.End();
@@ -130,7 +130,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(7);
+                Utility.Socket.WriteInt((int)Type.Launch);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.WriteString(args[3]);
@@ -182,7 +182,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(8);
+                Utility.Socket.WriteInt((int)Type.LaunchDev);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 if (args.Length == 4)
@@ -216,7 +216,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(9);
+                Utility.Socket.WriteInt((int)Type.Kill);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.End();
 
@@ -242,7 +242,7 @@ namespace PsmDeviceExe
                 {
                     NetworkStream stream = tcp.GetStream();
                     Utility.Socket.Begin(stream);
-                    Utility.Socket.WriteInt(10);
+                    Utility.Socket.WriteInt((int)Type.ListApplications);
                     Utility.Socket.WriteGuid(args[1]);
                     Utility.Socket.End();
 
@@ -279,7 +279,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(11);
+                Utility.Socket.WriteInt((int)Type.GetDeviceSeed);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.End();
@@ -304,7 +304,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(12);
+                Utility.Socket.WriteInt((int)Type.SetAppExeKey);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.End();
@@ -331,7 +331,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(13);
+                Utility.Socket.WriteInt((int)Type.ExistAppExeKey);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.WriteString(args[3]);
@@ -371,7 +371,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(18);
+                Utility.Socket.WriteInt((int)Type.GetLog);
                 Utility.Socket.WriteGuid(args[1]);
                 if (args.Length == 3)
                 {
@@ -443,7 +443,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(19);
+                Utility.Socket.WriteInt((int)Type.ClearLog);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.End();
 
@@ -467,7 +467,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(20);
+                Utility.Socket.WriteInt((int)Type.GetErrStr);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.End();
 
@@ -493,7 +493,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(21);
+                Utility.Socket.WriteInt((int)Type.SetAdbExePath);
                 Utility.Socket.WriteString(args[1]);
                 Utility.Socket.End();
 
@@ -517,7 +517,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(22);
+                Utility.Socket.WriteInt((int)Type.Version);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.End();
 
@@ -541,7 +541,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(24);
+                Utility.Socket.WriteInt((int)Type.DebugFwd);
                 Utility.Socket.WriteGuid(args[1]);
                 int device_port = -1;
                 // A non-numeric port is only reported; device_port stays at the TryParse default
@@ -781,7 +781,7 @@ namespace PsmDeviceExe
                 {
                     NetworkStream stream = tcp.GetStream();
                     Utility.Socket.Begin(stream);
-                    Utility.Socket.WriteInt(14);
+                    Utility.Socket.WriteInt((int)Type.GetPsmAppStatus);
                     Utility.Socket.WriteGuid(args[1]);
                     Utility.Socket.End();
 
@@ -826,7 +826,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(15);
+                Utility.Socket.WriteInt((int)Type.RequestEndPsmApp);
                 Utility.Socket.WriteGuid(args[1]);
                 Utility.Socket.WriteString(args[2]);
                 Utility.Socket.End();
@@ -852,7 +852,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(16);
+                Utility.Socket.WriteInt((int)Type.ResponseEndPsmApp);
                 Utility.Socket.WriteGuid(args[1]);
                 int reason = 0 ;
                 // A non-numeric reason is only reported; the request is still sent with reason 0.
@@ -885,7 +885,7 @@ namespace PsmDeviceExe
             {
                 NetworkStream stream = tcp.GetStream();
                 Utility.Socket.Begin(stream);
-                Utility.Socket.WriteInt(23);
+                Utility.Socket.WriteInt((int)Type.KillService);
                 Utility.Socket.End();
 
                 // 応答部分

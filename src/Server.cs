@@ -127,84 +127,84 @@ namespace PsmDeviceExe
                     // number throws, is logged, and the connection is closed.
                     switch (CommandNumber)
                     {
-                        case 4:
+                        case (int)Type.ListDevices:
                             ServerCommand.ListDevices(Tcp);
                             break;
 
-                        case 5:
+                        case (int)Type.Install:
                             ServerCommand.Install(Tcp);
                             break;
 
-                        case 6:
+                        case (int)Type.Uninstall:
                             ServerCommand.Uninstall(Tcp);
                             break;
 
-                        case 7:
+                        case (int)Type.Launch:
                             ServerCommand.Launch(Tcp);
                             break;
 
-                        case 8:
+                        case (int)Type.LaunchDev:
                             ServerCommand.LaunchDev(Tcp);
                             break;
 
-                        case 9:
+                        case (int)Type.Kill:
                             ServerCommand.Kill(Tcp);
                             break;
 
-                        case 10:
+                        case (int)Type.ListApplications:
                             ServerCommand.ListApps(Tcp);
                             break;
 
-                        case 11:
+                        case (int)Type.GetDeviceSeed:
                             ServerCommand.GetDeviceSeed(Tcp);
                             break;
 
-                        case 12:
+                        case (int)Type.SetAppExeKey:
                             ServerCommand.SetAppExeKey(Tcp);
                             break;
 
-                        case 13:
+                        case (int)Type.ExistAppExeKey:
                             ServerCommand.ExistAppExeKey(Tcp);
                             break;
 
-                        case 14:
+                        case (int)Type.GetPsmAppStatus:
                             ServerCommand.GetPsmAppStatus(Tcp);
                             break;
 
-                        case 15:
+                        case (int)Type.RequestEndPsmApp:
                             ServerCommand.RequestEndPsmApp(Tcp);
                             break;
 
-                        case 16:
+                        case (int)Type.ResponseEndPsmApp:
                             ServerCommand.ResponseEndPsmApp(Tcp);
                             break;
 
-                        case 18:
+                        case (int)Type.GetLog:
                             ServerCommand.GetLog(Tcp);
                             break;
 
-                        case 19:
+                        case (int)Type.ClearLog:
                             ServerCommand.ClearLog(Tcp);
                             break;
 
-                        case 20:
+                        case (int)Type.GetErrStr:
                             ServerCommand.GetErrStr(Tcp);
                             break;
 
-                        case 21:
+                        case (int)Type.SetAdbExePath:
                             ServerCommand.SetAdbExePath(Tcp);
                             break;
 
-                        case 22:
+                        case (int)Type.Version:
                             ServerCommand.Version(Tcp);
                             break;
 
-                        case 24:
+                        case (int)Type.DebugFwd:
                             ServerCommand.DebugFwd(Tcp);
                             break;
 
                         // Stops the device polling thread before the service shuts down.
-                        case 23:
+                        case (int)Type.KillService:
                             dc.RequestStop();
                             ServerCommand.KillService(Tcp);
                             break;
