@@ -13,8 +13,8 @@ namespace PsmDeviceExe
     public class ClientCommand
     {
         /// <summary>
-        /// Returns the process result code; -2147418095 is the value every handler starts with and
-        /// keeps when it never gets a reply.
+        /// Returns the process result code; BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION is the value every
+        /// handler starts with and keeps when it never gets a reply.
         /// </summary>
         public delegate int Command(String[] args, TcpClient tcp);
 
@@ -22,7 +22,7 @@ namespace PsmDeviceExe
         {
             // Stays at this value when the argument count is wrong; an exception turns it into -1
             // instead.
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             try
             {
                 // Takes no arguments beyond the verb, so only args[0] may be present.
@@ -68,7 +68,7 @@ namespace PsmDeviceExe
 
         public static int Install(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             // Expects verb, device GUID and two strings, which go out in that order after the
             // command code.
             if (args.Length == 4)
@@ -98,7 +98,7 @@ namespace PsmDeviceExe
 
         public static int Uninstall(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 3)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -123,7 +123,7 @@ namespace PsmDeviceExe
 
         public static int Launch(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             // Accepts 6, 7 or 8 args: five fixed fields, then an optional flag string, then an
             // optional extra string.
             if (args.Length == 6 || args.Length == 7 || args.Length == 8)
@@ -175,7 +175,7 @@ namespace PsmDeviceExe
 
         public static int LaunchDev(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             // Optional fourth argument: a 1 marker plus the string when present, else a 0 marker
             // alone.
             if (args.Length == 3 || args.Length == 4)
@@ -211,7 +211,7 @@ namespace PsmDeviceExe
 
         public static int Kill(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 2)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -235,7 +235,7 @@ namespace PsmDeviceExe
 
         public static int ListApps(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             try
             {
                 if (args.Length == 2)
@@ -274,7 +274,7 @@ namespace PsmDeviceExe
 
         public static int GetDeviceSeed(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 3)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -299,7 +299,7 @@ namespace PsmDeviceExe
 
         public static int SetAppExeKey(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 3)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -324,7 +324,7 @@ namespace PsmDeviceExe
 
         public static int ExistAppExeKey(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             // Sends three strings after the GUID; the count must be exactly 5 for args[2..4] to
             // exist.
             if (args.Length == 5)
@@ -364,7 +364,7 @@ namespace PsmDeviceExe
 
         public static int GetLog(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             // Optional third argument is a log filter, sent after a 1 marker; without it a 0
             // marker is sent.
             if (args.Length == 2 || args.Length == 3)
@@ -438,7 +438,7 @@ namespace PsmDeviceExe
 
         public static int ClearLog(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 2)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -462,7 +462,7 @@ namespace PsmDeviceExe
 
         public static int GetErrStr(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 2)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -488,7 +488,7 @@ namespace PsmDeviceExe
 
         public static int SetAdbExe(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 2)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -512,7 +512,7 @@ namespace PsmDeviceExe
 
         public static int Version(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 2)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -536,7 +536,7 @@ namespace PsmDeviceExe
 
         public static int DebugFwd(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 4)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -581,7 +581,7 @@ namespace PsmDeviceExe
 
         public static int RunApp(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 3)
             {
                 // Throws FormatException for a malformed GUID; nothing in this method catches it.
@@ -774,7 +774,7 @@ namespace PsmDeviceExe
 
         public static int GetPsmAppStatus(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             try
             {
                 if (args.Length == 2)
@@ -821,7 +821,7 @@ namespace PsmDeviceExe
 
         public static int RequestEndPsmApp(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 3)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -847,7 +847,7 @@ namespace PsmDeviceExe
 
         public static int ResponseEndPsmApp(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 4)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -880,7 +880,7 @@ namespace PsmDeviceExe
 
         public static int KillService(String[] args, TcpClient tcp)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             if (args.Length == 1)
             {
                 NetworkStream stream = tcp.GetStream();
@@ -911,7 +911,7 @@ namespace PsmDeviceExe
                 return PsmDeviceClient.FindSpawnServer();
             }
             Console.WriteLine(String.Format("Unexpected number of arguments : {0} num = {1}", args[0], args.Length));
-            return -2147418095;
+            return (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
         }
 
         public static int CreatePackage(String[] args, TcpClient tcp)
@@ -923,7 +923,7 @@ namespace PsmDeviceExe
                 return PsmDeviceDll.PsmDeviceFuncBinding.CreatePackage(args[1], args[2]);
             }
             Console.WriteLine(String.Format("Unexpected number of arguments : {0} num = {1}", args[0], args.Length));
-            return -2147418095;
+            return (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
         }
 
         public static int ExtractPackage(String[] args, TcpClient tcp)
@@ -933,7 +933,7 @@ namespace PsmDeviceExe
                 return PsmDeviceDll.PsmDeviceFuncBinding.ExtractPackage(args[1], args[2]);
             }
             Console.WriteLine(String.Format("Unexpected number of arguments : {0} num = {1}", args[0], args.Length));
-            return -2147418095;
+            return (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
         }
 
         public static int PickFile(String[] args, TcpClient tcp)
@@ -943,7 +943,7 @@ namespace PsmDeviceExe
                 return PsmDeviceDll.PsmDeviceFuncBinding.PickFileFromPackage(args[1], args[2], args[3]);
             }
             Console.WriteLine(String.Format("Unexpected number of arguments : {0} num = {1}", args[0], args.Length));
-            return -2147418095;
+            return (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
         }
     }
 }

@@ -226,10 +226,10 @@ namespace PsmDeviceExe
 			{
 				if(stream != null)
 				{
-					byte[] bytes = new byte[16];
+					byte[] bytes = new byte[Utility.GUID_LEN];
 					// ReadBytes waits for all 16 bytes, which may come in more than one segment; if
 					// the stream closes first, the unfilled bytes stay zero.
-					ReadBytes(16).CopyTo(bytes, 0);
+					ReadBytes(Utility.GUID_LEN).CopyTo(bytes, 0);
 					Guid guid = new Guid(bytes);
 					return guid;
 				}

@@ -110,11 +110,11 @@ namespace PsmDeviceExe
 
         /// <summary>
         /// Runs -get_psmapp_status as a child and maps its first output line: "running" to 1, "not
-        /// running" to 0, anything else or no output to -2147418095.
+        /// running" to 0, anything else or no output to BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION.
         /// </summary>
         private int GetPsmAppStatus(Guid guid)
         {
-            int res = -2147418095;
+            int res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
             Process checkPsmAppStatusRes = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-get_psmapp_status {0}", guid), true, false);
             string str = checkPsmAppStatusRes.StandardOutput.ReadLine();
             if (str != null)
@@ -128,7 +128,7 @@ namespace PsmDeviceExe
                         res = 0;
                         break;
                     default:
-                        res = -2147418095;
+                        res = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_OPTION;
                         break;
                 }
             }

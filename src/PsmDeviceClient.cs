@@ -67,7 +67,7 @@ namespace PsmDeviceExe
         /// </summary>
         public static int XMain(string[] args)
         {
-            int retval = -2147418096;
+            int retval = (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_PSMDEVICE_ERROR;
             try
             {
                 InitializeCommandList();

@@ -9,7 +9,7 @@ using static PsmDeviceExe.SocketStream;
 
 namespace PsmDeviceExe {
     class ServerCommand {
-        private static BelravelPsmDevice[] devices = new BelravelPsmDevice[8];
+        private static BelravelPsmDevice[] devices = new BelravelPsmDevice[PsmDeviceFuncBinding.DEVICE_MAXNUM];
         private static int devicenums;
         private static Hashtable ConnectionList = new Hashtable();
         private static Hashtable VersionChecked = new Hashtable();
@@ -81,7 +81,7 @@ namespace PsmDeviceExe {
                         int online = devices[i].online;
                         if (VersionChecked.ContainsKey(devices[i].guid)) {
                             int version = (int)VersionChecked[devices[i].guid];
-                            if (version == unchecked((int)0x8001000A)) {
+                            if (version == (int)PsmDeviceStatus.BELRAVEL_PSM_DEVICE_TIMEOUT) {
                                 online = 0;
                             }
                         }
@@ -182,7 +182,7 @@ namespace PsmDeviceExe {
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_NO_SUCH_FILE;
             }
             else if (!Utility.checkAppID(r_name)) {
-                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", "a-zA-Z0-9_-");
+                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", Utility.REGEX_STRING);
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_INVALID_ARGUMENT;
             }
             else if (!isExistGuid(guid)) {
@@ -213,7 +213,7 @@ namespace PsmDeviceExe {
             Console.WriteLine("NAME:" + name);
             Utility.Socket.End();
             if (!Utility.checkAppID(name)) {
-                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", "a-zA-Z0-9_-");
+                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", Utility.REGEX_STRING);
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_INVALID_ARGUMENT;
             }
             else if (!isExistGuid(guid)) {
@@ -258,7 +258,7 @@ namespace PsmDeviceExe {
             Console.WriteLine("ARGS:" + opt);
             Utility.Socket.End();
             if (!Utility.checkAppID(apid)) {
-                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", "a-zA-Z0-9_-");
+                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", Utility.REGEX_STRING);
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_INVALID_ARGUMENT;
             }
             else if (!isExistGuid(guid)) {
@@ -294,7 +294,7 @@ namespace PsmDeviceExe {
             Console.WriteLine("ARG:" + opt);
             Utility.Socket.End();
             if (!Utility.checkAppID(apid)) {
-                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", "a-zA-Z0-9_-");
+                Console.WriteLine("Error. Only the character string in '{0}' can be used for Application ID.", Utility.REGEX_STRING);
                 rc = PsmDeviceFuncBinding.BELRAVEL_PSM_E_INVALID_ARGUMENT;
             }
             else if (!isExistGuid(guid)) {

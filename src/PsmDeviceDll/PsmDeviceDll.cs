@@ -76,10 +76,10 @@ namespace PsmDeviceDll
 	internal delegate int belravelPsmDevLaunch([In, MarshalAs(UnmanagedType.LPStruct)] Guid deviceGuid, [MarshalAs(UnmanagedType.LPStr)] string appId, bool debug, bool profile, bool keepnet, bool logwaiting, [MarshalAs(UnmanagedType.LPStr)] string arg);
 
 	// アプリケーションリストを取り出す
-	internal delegate int belravelPsmDevListApplications([In, MarshalAs(UnmanagedType.LPStruct)] Guid deviceGuid, [In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = 100)] BelravelPsmApplication[] appArray);
+	internal delegate int belravelPsmDevListApplications([In, MarshalAs(UnmanagedType.LPStruct)] Guid deviceGuid, [In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = PsmDeviceFuncBinding.LIST_APPLICATION_MAXNUM)] BelravelPsmApplication[] appArray);
 
 	// デバイスリストを取り出す
-	internal delegate int belravelPsmDevListDevices([In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = 8)] BelravelPsmDevice[] deviceArray);
+	internal delegate int belravelPsmDevListDevices([In, Out, MarshalAs(UnmanagedType.LPArray, SizeConst = PsmDeviceFuncBinding.DEVICE_MAXNUM)] BelravelPsmDevice[] deviceArray);
 
 	// パッケージから任意のファイルを取り出す
 	internal delegate int belravelPsmDevPickFileFromPackage([MarshalAs(UnmanagedType.LPStr)] string outName, [MarshalAs(UnmanagedType.LPStr)] string packageFile, [MarshalAs(UnmanagedType.LPStr)] string inName);
