@@ -39,15 +39,15 @@ namespace PsmDeviceExe
                     // 応答部分
                     Utility.Socket.WaitReceiveData(stream);
                     Utility.Socket.Begin(stream);
-                    SocketStream.ListData hoge = Utility.Socket.ReadList();
+                    SocketStream.ListData listData = Utility.Socket.ReadList();
                     Utility.Socket.End();
                     // num is the entry count; informations is printed only when there is at least
                     // one entry, so an empty list prints just the count.
-                    res = hoge.num;
+                    res = listData.num;
                     Console.WriteLine(res);
                     if (res > 0)
                     {
-                        Console.WriteLine(hoge.informations);
+                        Console.WriteLine(listData.informations);
                     }
                 }
                 else
@@ -249,13 +249,13 @@ namespace PsmDeviceExe
                     // 応答部分
                     Utility.Socket.WaitReceiveData(stream);
                     Utility.Socket.Begin(stream);
-                    SocketStream.ListData hoge = Utility.Socket.ReadList();
+                    SocketStream.ListData listData = Utility.Socket.ReadList();
                     Utility.Socket.End();
-                    res = hoge.num;
+                    res = listData.num;
                     Console.WriteLine(res);
                     if (res > 0)
                     {
-                        Console.WriteLine(hoge.informations);
+                        Console.WriteLine(listData.informations);
                     }
                 }
                 else
@@ -733,8 +733,8 @@ namespace PsmDeviceExe
                                         // Answers the end request with reason 1 and a fixed
                                         // completion string, so the device can close the app
                                         // without waiting for an unplug to be detected.
-                                        Process requestEndPsmApp = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", devGuid, 1, completedEOM), true, false);
-                                        Utility.CmdEnd(requestEndPsmApp);
+                                        Process responseEndPsmApp = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", devGuid, 1, completedEOM), true, false);
+                                        Utility.CmdEnd(responseEndPsmApp);
 
                                         // Vitaの完全な消失を検知スレッドを終了
                                         devInfo.checker.Exit = true;

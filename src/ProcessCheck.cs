@@ -40,7 +40,7 @@ namespace PsmDeviceExe
             int sdkIdx = 0;
             int unityIdx = 1;
 
-            Process[] psmStudioProa = Process.GetProcessesByName(psmStudioName[unityIdx]);
+            Process[] psmStudioProc = Process.GetProcessesByName(psmStudioName[unityIdx]);
             Process[] psmPubUtlProc = Process.GetProcessesByName(psmPubUtlName[unityIdx]);
             Process[] psmDeviceExeProc = Process.GetProcessesByName(psmDeviceExeName[unityIdx]);
 
@@ -51,7 +51,7 @@ namespace PsmDeviceExe
 
                 if (result_code == DialogResult.Yes)
                 {
-                    CloseProcess(psmStudioProa);
+                    CloseProcess(psmStudioProc);
                     CloseProcess(psmPubUtlProc);
 
                     if (client)
@@ -59,7 +59,7 @@ namespace PsmDeviceExe
 
                     while (true)
                     {
-                        psmStudioProa = Process.GetProcessesByName(psmStudioName[unityIdx]);
+                        psmStudioProc = Process.GetProcessesByName(psmStudioName[unityIdx]);
                         psmPubUtlProc = Process.GetProcessesByName(psmPubUtlName[unityIdx]);
 
                         // The device tool is re-checked only in client mode, because only client
@@ -71,12 +71,12 @@ namespace PsmDeviceExe
 
                         if (client)
                         {
-                            if (psmDeviceExeProc.Length == 0 && psmStudioProa.Length == 0 && psmPubUtlProc.Length == 0)
+                            if (psmDeviceExeProc.Length == 0 && psmStudioProc.Length == 0 && psmPubUtlProc.Length == 0)
                                 break;
                         }
                         else
                         {
-                            if (psmStudioProa.Length == 0 && psmPubUtlProc.Length == 0)
+                            if (psmStudioProc.Length == 0 && psmPubUtlProc.Length == 0)
                                 break;
                         }
 

@@ -169,11 +169,11 @@ namespace PsmDeviceExe
    			Assembly thisExe;
     		thisExe = System.Reflection.Assembly.GetExecutingAssembly();
 
-		    System.Reflection.Module sampleModule = thisExe.GetModules()[0];
-    		string filePath = System.IO.Path.GetDirectoryName(sampleModule.FullyQualifiedName);
+		    System.Reflection.Module thisModule = thisExe.GetModules()[0];
+    		string filePath = System.IO.Path.GetDirectoryName(thisModule.FullyQualifiedName);
 
 		    ProcessStartInfo procExe = new ProcessStartInfo();
-		    procExe.FileName = sampleModule.FullyQualifiedName;
+		    procExe.FileName = thisModule.FullyQualifiedName;
 		    procExe.Arguments = ArgRunAsService;
 		    procExe.CreateNoWindow = true;
 		    procExe.UseShellExecute = false;

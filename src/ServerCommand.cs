@@ -140,24 +140,24 @@ namespace PsmDeviceExe {
                     }
                 }
             }
-            Hashtable i_list = new Hashtable();
+            Hashtable disconnected = new Hashtable();
             foreach (DictionaryEntry item in ConnectionList) {
-                bool e = false;
+                bool exists = false;
                 for (int i = 0; i < num; ++i) {
                     if ((devices[i].guid == (Guid)item.Key) && (devices[i].online == 1)) {
-                        e = true;
+                        exists = true;
                         break;
                     }
                 }
-                if (!e) {
+                if (!exists) {
                     int rc = PsmDeviceFuncBinding.Disconnect((Guid)item.Key);
                     if (rc != PsmDeviceFuncBinding.BELRAVEL_PSM_OK) {
                         Console.WriteLine("Error. Disconnect to {0} failed with 0x{1:X8}", (Guid)item.Key, rc);
                     }
-                    i_list[item.Key] = item.Value;
+                    disconnected[item.Key] = item.Value;
                 }
             }
-            foreach (DictionaryEntry item in i_list) {
+            foreach (DictionaryEntry item in disconnected) {
                 ConnectionList.Remove(item.Key);
                 if (VersionChecked.ContainsKey(item.Key)) {
                     VersionChecked.Remove(item.Key);
@@ -878,16 +878,16 @@ namespace PsmDeviceExe {
             Console.WriteLine("GUID:" + guid.ToString());
             int port = Utility.Socket.ReadInt();
             Console.WriteLine("PORT:" + port);
-            string compDir = Utility.Socket.ReadString();
-            Console.WriteLine("COMP:" + compDir);
+            string comPort = Utility.Socket.ReadString();
+            Console.WriteLine("COMP:" + comPort);
 
             Utility.Socket.End();
             if (listener != null) {
                 listener.Terminate();
             }
-            listener = new HTListenerSender(port, compDir);
-            Thread test = new Thread(listener.DoWork);
-            test.Start();
+            listener = new HTListenerSender(port, comPort);
+            Thread listenerThread = new Thread(listener.DoWork);
+            listenerThread.Start();
 
             rc = (port >= 0) ? PsmDeviceFuncBinding.BELRAVEL_PSM_OK : PsmDeviceFuncBinding.BELRAVEL_PSM_ERROR;
 
