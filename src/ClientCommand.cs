@@ -546,8 +546,7 @@ namespace PsmDeviceExe
                 int device_port = -1;
                 // A non-numeric port is only reported; device_port stays at the TryParse default
                 // of 0 and the request is still sent.
-                bool sucess = Int32.TryParse(args[2], out device_port);
-                if (!sucess)
+                if (!Int32.TryParse(args[2], out device_port))
                 {
                     Console.WriteLine(String.Format("2nd argument must be a number : {0}", args[2]));
                 }
@@ -601,7 +600,7 @@ namespace PsmDeviceExe
                     try
                     {
                         // デバイスリストを取得
-                        proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                        proc = Utility.CmdStart(Utility.CommandType.PsmDevice, "-list_devices", true, false);
                         string line = proc.StandardOutput.ReadLine();
                         if (!String.IsNullOrEmpty(line))
                         {
@@ -724,8 +723,7 @@ namespace PsmDeviceExe
                                     // Vita終了検知
                                     if (0 <= line.IndexOf(EOM))
                                     {
-                                        string str = line;
-                                        str = str.Replace(EOM, "---------------- END OF LOG ----------------");
+                                        string str = line.Replace(EOM, "---------------- END OF LOG ----------------");
                                         Console.WriteLine(str);
 
                                         // 手順2. アプリ終了
@@ -793,13 +791,13 @@ namespace PsmDeviceExe
                     switch (res)
                     {
                         case 0:
-                            Console.WriteLine(String.Format("not running"));
+                            Console.WriteLine("not running");
                             break;
                         case 1:
-                            Console.WriteLine(String.Format("running"));
+                            Console.WriteLine("running");
                             break;
                         default:
-                            Console.WriteLine(String.Format("unknown ( device is not android ? )"));
+                            Console.WriteLine("unknown ( device is not android ? )");
                             break;
                     }
                 }

@@ -39,7 +39,7 @@ namespace PsmDeviceExe
                 try
                 {
                     // デバイスリストを取得
-                    proc = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                    proc = Utility.CmdStart(Utility.CommandType.PsmDevice, "-list_devices", true, false);
                     string line = proc.StandardOutput.ReadLine();
                     if (!String.IsNullOrEmpty(line))
                     {

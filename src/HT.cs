@@ -47,7 +47,6 @@ namespace PsmDeviceExe
             Console.WriteLine("Port {0} のListenを開始しました。", port);
 
             // リスナーで接続待機
-            int work_id = 0;
             // Blocks until a single debugger connects. Only one client is ever accepted. Terminate
             // stops the listener while it waits when a later -debug_fwd replaces this one.
             TcpClient tcp;
@@ -61,7 +60,7 @@ namespace PsmDeviceExe
             }
 
             ns = tcp.GetStream();
-            Console.WriteLine(string.Format("Debugger Session が接続しました。", work_id));
+            Console.WriteLine("Debugger Session が接続しました。");
 
             // Serial Port
             serial = new VitaSerialPort(comPort);
@@ -204,7 +203,7 @@ namespace PsmDeviceExe
 
             try
             {
-                int n = (int)serial.BytesToRead;
+                int n = serial.BytesToRead;
                 int len = serial.Read(Ser2SocBuf, 0, n);
                 ns.Write(Ser2SocBuf, 0, len);
             }

@@ -152,7 +152,7 @@ namespace PsmDeviceExe {
                 if (!exists) {
                     int rc = PsmDeviceFuncBinding.Disconnect((Guid)item.Key);
                     if (rc != PsmDeviceFuncBinding.BELRAVEL_PSM_OK) {
-                        Console.WriteLine("Error. Disconnect to {0} failed with 0x{1:X8}", (Guid)item.Key, rc);
+                        Console.WriteLine("Error. Disconnect to {0} failed with 0x{1:X8}", item.Key, rc);
                     }
                     disconnected[item.Key] = item.Value;
                 }
@@ -242,13 +242,13 @@ namespace PsmDeviceExe {
             Console.WriteLine("GUID:" + guid.ToString());
             string apid = Utility.Socket.ReadString();
             Console.WriteLine("APID:" + apid);
-            bool debug = (Utility.Socket.ReadString() == "True") ? true : false;
+            bool debug = Utility.Socket.ReadString() == "True";
             Console.WriteLine("DEBG:" + debug);
-            bool prof = (Utility.Socket.ReadString() == "True") ? true : false;
+            bool prof = Utility.Socket.ReadString() == "True";
             Console.WriteLine("PROF:" + prof);
-            bool keep = (Utility.Socket.ReadString() == "True") ? true : false;
+            bool keep = Utility.Socket.ReadString() == "True";
             Console.WriteLine("KEEP:" + keep);
-            bool wait = (Utility.Socket.ReadString() == "True") ? true : false;
+            bool wait = Utility.Socket.ReadString() == "True";
             Console.WriteLine("WAIT:" + wait);
             int outputFlag = Utility.Socket.ReadInt();
             String opt = "";
@@ -533,9 +533,7 @@ namespace PsmDeviceExe {
         public static int RequestEndPsmApp(TcpClient tcp) {
             int rc = PsmDeviceFuncBinding.BELRAVEL_PSM_OK;
 
-            NetworkStream ns = null;
-
-            ns = tcp.GetStream();
+            NetworkStream ns = tcp.GetStream();
             Utility.Socket.Begin(ns);
             Guid guid = Utility.Socket.ReadGuid();
             Console.WriteLine("GUID:" + guid.ToString());
@@ -563,16 +561,13 @@ namespace PsmDeviceExe {
         public static int ResponseEndPsmApp(TcpClient tcp) {
             int rc = PsmDeviceFuncBinding.BELRAVEL_PSM_OK;
 
-            NetworkStream ns = null;
-
-            ns = tcp.GetStream();
+            NetworkStream ns = tcp.GetStream();
             Utility.Socket.Begin(ns);
             Guid guid = Utility.Socket.ReadGuid();
             Console.WriteLine("GUID:" + guid.ToString());
             int response = Utility.Socket.ReadInt();
             Console.WriteLine("RESPONSE:" + response);
-            string timeOutOption = null;
-            timeOutOption = Utility.Socket.ReadString();
+            string timeOutOption = Utility.Socket.ReadString();
             Console.WriteLine("OPTION:" + timeOutOption);
             Utility.Socket.End();
 
