@@ -268,7 +268,7 @@ namespace PsmDeviceExe
 
 		//########################################################################
 
-		private byte[] ReadBytes(int size)
+		public byte[] ReadBytes(int size)
 		{
 			using(MemoryStream buffer = new MemoryStream())
 			{

@@ -109,12 +109,13 @@ namespace PsmDeviceExe
             {
 
                 // The first 4 bytes hold the command number, read in machine byte order by
-                // BitConverter; they may come in more than one segment.
-                int n = ns.Read(recvBytes, 0, 4);
-                for (int r = n; 0 < r && n < 4; n += r)
-                {
-                    r = ns.Read(recvBytes, n, 4 - n);
-                }
+                // BitConverter; ReadBytes waits for all of them, which may come in more than one
+                // segment, or for the client to close the connection.
+                Utility.Socket.Begin(ns);
+                byte[] received = Utility.Socket.ReadBytes(4);
+                Utility.Socket.End();
+                received.CopyTo(recvBytes, 0);
+                int n = received.Length;
 
                 if (n != 0)
                 {
